@@ -144,7 +144,7 @@ namespace ValneBex
                         wc.Encoding = Encoding.UTF8;
                         wc.Headers[System.Net.HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded;charset=UTF-8";
                         wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "Mozilla/5.0 ValneBex";
-                        valasz = wc.UploadString("https://translate.googleapis.com/translate_a/single?client=gtx&dt=t"
+                        valasz = wc.UploadString((Environment.GetEnvironmentVariable("VALNEBEX_FORDITO") ?? "https://translate.googleapis.com") + "/translate_a/single?client=gtx&dt=t"
                             + "&sl=" + forras + "&tl=hu", "q=" + Uri.EscapeDataString(sb.ToString()));
                     }
                 }
