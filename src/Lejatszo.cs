@@ -598,6 +598,9 @@ sealed class Lejatszo : Form
 
             // Stops and then appends, so the playlist holds exactly this folder; aktualis is
             // updated later by the file-loaded event.
+            // mpv picks the first entry at playlist-start when its start-up has not run yet
+            // (a file given at launch), so the start position is set there too.
+            mpv.Set("playlist-start", kezdoHely.ToString());
             mpv.Cmd("stop");
             foreach (string f in fajlok) mpv.Cmd("loadfile", f, "append");
             mpv.Set("playlist-pos", kezdoHely.ToString());
