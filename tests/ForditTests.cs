@@ -9,15 +9,15 @@ using Xunit;
 
 namespace ValneBex.Tests
 {
-    // Fordit against a loopback listener that answers in the online translator's JSON shape: each
-    // request's q is handed to valasz, whose strings become the answer's segments.
-    public class ForditTests : IDisposable
+    // A loopback listener that answers in the online translator's JSON shape, with VALNEBEX_FORDITO
+    // pointing at it: each request's q is handed to Valasz, whose strings become the segments.
+    public sealed class Fordito : IDisposable
     {
         readonly HttpListener http = new HttpListener();
-        readonly List<string> kerdesek = new List<string>();
-        Func<string, string[]> valasz;
+        internal readonly List<string> Kerdesek = new List<string>();
+        internal Func<string, string[]> Valasz;
 
-        public ForditTests()
+        public Fordito()
         {
             int port = new Random().Next(20000, 60000);
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -31,9 +31,9 @@ namespace ValneBex.Tests
             HttpListenerContext c;
             try { c = http.EndGetContext(ar); http.BeginGetContext(Kiszolgal, null); } catch (Exception) { return; }
             string q = Uri.UnescapeDataString(new StreamReader(c.Request.InputStream).ReadToEnd().Substring(2));
-            lock (kerdesek) kerdesek.Add(c.Request.Url.Query + " " + q);
+            lock (Kerdesek) Kerdesek.Add(c.Request.Url.Query + " " + q);
             byte[] b = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(
-                new object[] { valasz(q).Select(s => new object[] { s, q, null, null, 10 }).ToArray(), null, "en" }));
+                new object[] { Valasz(q).Select(s => new object[] { s, q, null, null, 10 }).ToArray(), null, "en" }));
             c.Response.OutputStream.Write(b, 0, b.Length);
             c.Response.Close();
         }
@@ -43,6 +43,13 @@ namespace ValneBex.Tests
             Environment.SetEnvironmentVariable("VALNEBEX_FORDITO", null);
             http.Close();
         }
+    }
+
+    public class ForditTests : IDisposable
+    {
+        readonly Fordito f = new Fordito();
+
+        public void Dispose() { f.Dispose(); }
 
         static List<Sor> Sorok(params string[] t) { return t.Select(x => new Sor { Szoveg = x }).ToList(); }
 
@@ -50,22 +57,22 @@ namespace ValneBex.Tests
         public void EachCueGetsItsOwnTextBackByItsMarker()
         {
             // Segments split inside a line, marker 1 loosened, marker 2 missing, cue 3 long.
-            valasz = q => new[] { "[[0]] Szia,\n[ [1", "] ] hogy vagy?\n", "[[3]] Ez egy nagyon hosszú sor, amely nem fér el egy sorban." };
+            f.Valasz = q => new[] { "[[0]] Szia,\n[ [1", "] ] hogy vagy?\n", "[[3]] Ez egy nagyon hosszú sor, amely nem fér el egy sorban." };
             List<Sor> s = Sorok("Hello,", "How are\nyou?", "Bye", "This is a very long line that doesn't fit on one line.");
             HunSub.Fordit(s, "en", null);
             Assert.Equal(new[] { "Szia,", "hogy vagy?", "Bye", "Ez egy nagyon hosszú sor,\namely nem fér el egy sorban." }, s.Select(x => x.Szoveg));
             Assert.Equal("?client=gtx&dt=t&sl=en&tl=hu [[0]] Hello,\n[[1]] How are you?\n[[2]] Bye\n[[3]] This is a very long line that doesn't fit on one line.\n",
-                Assert.Single(kerdesek));
+                Assert.Single(f.Kerdesek));
         }
 
         [Fact]
         public void LongListGoesOutInBatchesAndProgressReaches100()
         {
-            valasz = q => q.Split('\n').Where(x => x.Length > 0).Select(x => x.Replace("a", "á") + "\n").ToArray();
+            f.Valasz = q => q.Split('\n').Where(x => x.Length > 0).Select(x => x.Replace("a", "á") + "\n").ToArray();
             List<Sor> s = Sorok(new string('a', 1700), new string('a', 1700), "a");
             List<int> szazalek = new List<int>();
             HunSub.Fordit(s, "auto", szazalek.Add);
-            Assert.Equal(2, kerdesek.Count);
+            Assert.Equal(2, f.Kerdesek.Count);
             Assert.Equal(new[] { 66, 100 }, szazalek);
             Assert.Equal(new[] { new string('á', 1700), new string('á', 1700), "á" }, s.Select(x => x.Szoveg));
         }
