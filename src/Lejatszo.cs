@@ -390,14 +390,19 @@ sealed class Lejatszo : Form
                         new Action(() => ures.Text = "⬇  " + s)));
                 }
                 catch (Exception e) { h = e.Message; }
-                BeginInvoke(new Action(() =>
+                // The result is dropped if the window was closed meanwhile.
+                try
                 {
-                    betolt = false;
-                    // This retry of Motor.Betolt runs on the UI thread inside the callback.
-                    if (h == null && Motor.Betolt()) MotorIndit();
-                    else ures.Text = "⚠  " + (h ?? "A motor most sem töltődött be:\n" + Motor.Hiba) +
-                                     "\nKüldj erről képet Bencének.";
-                }));
+                    BeginInvoke(new Action(() =>
+                    {
+                        betolt = false;
+                        // This retry of Motor.Betolt runs on the UI thread inside the callback.
+                        if (h == null && Motor.Betolt()) MotorIndit();
+                        else ures.Text = "⚠  " + (h ?? "A motor most sem töltődött be:\n" + Motor.Hiba) +
+                                         "\nKüldj erről képet Bencének.";
+                    }));
+                }
+                catch { }
             }) { IsBackground = true }.Start();
             return;
         }
@@ -433,18 +438,23 @@ sealed class Lejatszo : Form
                 Motor.Letolt(s => BeginInvoke(new Action(() => ures.Text = "⬇  " + s)));
             }
             catch (Exception e) { hiba = e.Message; }
-            BeginInvoke(new Action(() =>
+            // The result is dropped if the window was closed meanwhile.
+            try
             {
-                betolt = false;
-                // Either a download error or a load failure after a successful download shows the
-                // message; only a clean load starts mpv.
-                if (hiba != null || !Motor.Betolt())
-                    ures.Text = "⚠  " + (hiba != null
-                        ? "A letöltés nem sikerült: " + hiba
-                        : "A motor letöltődött, de nem töltődött be:\n" + Motor.Hiba) +
-                        "\nKüldj erről képet Bencének.";
-                else MotorIndit();
-            }));
+                BeginInvoke(new Action(() =>
+                {
+                    betolt = false;
+                    // Either a download error or a load failure after a successful download shows the
+                    // message; only a clean load starts mpv.
+                    if (hiba != null || !Motor.Betolt())
+                        ures.Text = "⚠  " + (hiba != null
+                            ? "A letöltés nem sikerült: " + hiba
+                            : "A motor letöltődött, de nem töltődött be:\n" + Motor.Hiba) +
+                            "\nKüldj erről képet Bencének.";
+                    else MotorIndit();
+                }));
+            }
+            catch { }
         }) { IsBackground = true };
         t.Start();
     }
