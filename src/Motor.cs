@@ -97,10 +97,10 @@ namespace ValneBex
                 Lehuz(m.Groups[1].Value, fuggoCel, jelez, "Motor letöltése");
                 Lehuz("https://www.7-zip.org/a/7zr.exe", ki7zr, jelez, "Kibontó letöltése");
                 jelez("Kibontás…");
-                System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ki7zr,
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ki7zr,
                     "e \"" + fuggoCel + "\" *.dll -r -o\"" + Mappa + "\" -y")
-                    { CreateNoWindow = true, UseShellExecute = false, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden });
-                p.WaitForExit(120000);
+                    { CreateNoWindow = true, UseShellExecute = false, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden }))
+                    if (!p.WaitForExit(120000)) { p.Kill(); p.WaitForExit(); }
                 if (!File.Exists(Dll)) throw new Exception("A kibontás nem sikerült.");
             }
             finally
