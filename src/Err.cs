@@ -395,8 +395,8 @@ namespace ValneBex
             float em = Math.Max(8, f.Meret * 0.36f);
             using (Font font = new Font(f.Betu, em, f.Felkover ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel))
             using (System.Drawing.Drawing2D.GraphicsPath gp = new System.Drawing.Drawing2D.GraphicsPath())
+            using (StringFormat sf = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Far })
             {
-                StringFormat sf = new StringFormat() { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Far };
                 // Bottom edge of the text area: Pozicio 100 sits 10 px above the panel bottom, and
                 // each step below 100 lifts it 1.6 px, so 50 lifts it 80 px.
                 float y = minta.Height - 10 - (100 - f.Pozicio) * 1.6f;
