@@ -839,7 +839,7 @@ sealed class Lejatszo : Form
         if (!teljes)
         {
             elozoAllapot = WindowState;
-            elozoHely = Bounds;
+            elozoHely = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             lista.Visible = false;
             also.Visible = false;
             FormBorderStyle = FormBorderStyle.None;
