@@ -14,8 +14,6 @@ namespace ValneBex
     internal static class Motor
     {
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern IntPtr LoadLibrary(string ut);
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibraryEx(string ut, IntPtr f, uint jelzo);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool SetDllDirectory(string ut);
@@ -79,7 +77,7 @@ namespace ValneBex
 
         internal static void Letolt(Action<string> jelez)
         {
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)3072; // TLS 1.2
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Directory.CreateDirectory(Mappa);
             jelez("Keresem a legújabb motort…");
             string valasz;
@@ -90,22 +88,22 @@ namespace ValneBex
             }
             Match m = Regex.Match(valasz, "\"browser_download_url\"\\s*:\\s*\"(https://[^\"]*/mpv-dev-x86_64-\\d{8}-git-[0-9a-f]+\\.7z)\"");
             if (!m.Success) throw new Exception("Nem találtam a motort a letöltő oldalon.");
-            string fuggoCel = Path.Combine(Mappa, "motor.7z");
+            string csomag = Path.Combine(Mappa, "motor.7z");
             string ki7zr = Path.Combine(Mappa, "7zr.exe");
             try
             {
-                Lehuz(m.Groups[1].Value, fuggoCel, jelez, "Motor letöltése");
+                Lehuz(m.Groups[1].Value, csomag, jelez, "Motor letöltése");
                 Lehuz("https://www.7-zip.org/a/7zr.exe", ki7zr, jelez, "Kibontó letöltése");
                 jelez("Kibontás…");
                 using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(ki7zr,
-                    "e \"" + fuggoCel + "\" *.dll -r -o\"" + Mappa + "\" -y")
+                    "e \"" + csomag + "\" *.dll -r -o\"" + Mappa + "\" -y")
                     { CreateNoWindow = true, UseShellExecute = false, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden }))
                     if (!p.WaitForExit(120000)) { p.Kill(); p.WaitForExit(); }
                 if (!File.Exists(Dll)) throw new Exception("A kibontás nem sikerült.");
             }
             finally
             {
-                try { File.Delete(fuggoCel); } catch (System.Exception) { }
+                try { File.Delete(csomag); } catch (System.Exception) { }
                 try { File.Delete(ki7zr); } catch (System.Exception) { }
             }
             if (VulkanKell()) Vulkan(jelez);
@@ -122,20 +120,20 @@ namespace ValneBex
         // hivatalos összetevőiből töltjük le
         internal static void Vulkan(Action<string> jelez)
         {
-            ServicePointManager.SecurityProtocol = (SecurityProtocolType)3072;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Directory.CreateDirectory(Mappa);
             string zip = Path.Combine(Mappa, "vulkan.zip");
             try
             {
-                string[] lancok = {
+                string[] cimek = {
                     "https://www.nuget.org/api/v2/package/Silk.NET.Vulkan.Loader.Native/2025.9.12",
                     "https://sdk.lunarg.com/sdk/download/latest/windows/vulkan-runtime-components.zip?u=" };
-                Exception sajat = null;
-                foreach (string lanc in lancok)
+                Exception utolso = null;
+                foreach (string cim in cimek)
                 {
                     try
                     {
-                        Lehuz(lanc, zip, jelez, "Vulkan összetevő letöltése");
+                        Lehuz(cim, zip, jelez, "Vulkan összetevő letöltése");
                         jelez("Vulkan kibontása…");
                         using (ZipArchive arch = ZipFile.OpenRead(zip))
                         {
@@ -151,9 +149,9 @@ namespace ValneBex
                         }
                         return;
                     }
-                    catch (Exception ke) { sajat = ke; }
+                    catch (Exception ke) { utolso = ke; }
                 }
-                throw new Exception("A Vulkan összetevő letöltése nem sikerült: " + (sajat != null ? sajat.Message : string.Empty));
+                throw new Exception("A Vulkan összetevő letöltése nem sikerült: " + (utolso != null ? utolso.Message : string.Empty));
             }
             finally
             {
@@ -170,17 +168,17 @@ namespace ValneBex
             using (Stream be = resp.GetResponseStream())
             using (FileStream ki = File.Create(cel))
             {
-                long osszes = resp.ContentLength, kesz2 = 0, erteke = 0;
+                long osszes = resp.ContentLength, kesz = 0, jelzett = 0;
                 byte[] puffer = new byte[81920];
                 int n;
                 while ((n = be.Read(puffer, 0, puffer.Length)) > 0)
                 {
                     ki.Write(puffer, 0, n);
-                    kesz2 += n;
-                    if (kesz2 - erteke > 1048576)
+                    kesz += n;
+                    if (kesz - jelzett > 1048576)
                     {
-                        erteke = kesz2;
-                        jelez(mit + ": " + (kesz2 >> 20) + (osszes > 0 ? " / " + (osszes >> 20) : string.Empty) + " MB");
+                        jelzett = kesz;
+                        jelez(mit + ": " + (kesz >> 20) + (osszes > 0 ? " / " + (osszes >> 20) : string.Empty) + " MB");
                     }
                 }
             }
@@ -203,7 +201,7 @@ namespace ValneBex
                 int sz = opciok + opcio;
                 Func<int, int> offset = rva =>
                 {
-                    for (int i = 0; i < szekcios(szekciok); i++)
+                    for (int i = 0; i < szekciok; i++)
                     {
                         int t = sz + i * 40;
                         int virt = BitConverter.ToInt32(d, t + 12), meret = Math.Max(BitConverter.ToInt32(d, t + 8), BitConverter.ToInt32(d, t + 16)), fn = BitConverter.ToInt32(d, t + 20);
@@ -229,7 +227,6 @@ namespace ValneBex
             }
             return string.Join(", ", lista);
         }
-        private static int szekcios(int n) { return n; }
     }
 }
 
@@ -254,9 +251,9 @@ public static class ZenvotiaCimsor
         {
             int sotet = 1;
             if (DwmSetWindowAttribute(h, 20, ref sotet, 4) != 0) DwmSetWindowAttribute(h, 19, ref sotet, 4);
-            int p = Hatter, italer = Felirat, keret = Keret;
-            DwmSetWindowAttribute(h, 35, ref p, 4);
-            DwmSetWindowAttribute(h, 36, ref italer, 4);
+            int hatter = Hatter, felirat = Felirat, keret = Keret;
+            DwmSetWindowAttribute(h, 35, ref hatter, 4);
+            DwmSetWindowAttribute(h, 36, ref felirat, 4);
             DwmSetWindowAttribute(h, 34, ref keret, 4);
             SetWindowPos(h, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0010 | 0x0020);
         }
@@ -297,5 +294,4 @@ public static class ZenvotiaCimsor
         if (IsWindowVisible(h) && (GetWindowLong(h, -16) & 0x00C00000) == 0x00C00000 && kesz.Add(h)) Alkalmaz(h);
         return true;
     };
-    private static EventHandler ch;
 }
