@@ -475,12 +475,7 @@ sealed class Lejatszo : Form
             // Rewritten on every start; each mouse action is turned into a "zenvotia" script
             // message that Pulzus reads and passes to Eger, since mpv's default bindings are
             // switched off below.
-            File.WriteAllText(inp,
-                "MBTN_LEFT script-message zenvotia katt\n" +
-                "MBTN_LEFT_DBL script-message zenvotia dupla\n" +
-                "MBTN_RIGHT script-message zenvotia jobb\n" +
-                "WHEEL_UP script-message zenvotia fel\n" +
-                "WHEEL_DOWN script-message zenvotia le\n");
+            File.WriteAllText(inp, Motor.InputConf);
             string kepKonyvtar = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Zenvotia Videónéző");
 
             mpv = new Mpv();
@@ -561,10 +556,10 @@ sealed class Lejatszo : Form
         if (!(e.Data?.GetData(DataFormats.FileDrop) is string[] fs) || fs.Length == 0) return;
 
         // Ha épp megy valami, és felirat-fájlt húznak rá: csak felirat, ne indítsa el újra.
-        string kit = Path.GetExtension(fs[0]).ToLowerInvariant();
+        string kiterjesztes = Path.GetExtension(fs[0]).ToLowerInvariant();
         // While playing, a dropped subtitle file is added and selected as a track instead of
         // replacing the playlist.
-        if (mpv != null && (kit == ".srt" || kit == ".ass" || kit == ".ssa" || kit == ".vtt" || kit == ".sub"))
+        if (mpv != null && (kiterjesztes == ".srt" || kiterjesztes == ".ass" || kiterjesztes == ".ssa" || kiterjesztes == ".vtt" || kiterjesztes == ".sub"))
         {
             mpv.Cmd("sub-add", fs[0], "select");
             Jelez("💬 Felirat betöltve: " + Path.GetFileName(fs[0]));
@@ -792,8 +787,8 @@ sealed class Lejatszo : Form
         if (mpv == null || aktualis < 0) return;
         try
         {
-            string kes = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Zenvotia Videónéző");
-            Directory.CreateDirectory(kes);
+            string konyvtar = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), "Zenvotia Videónéző");
+            Directory.CreateDirectory(konyvtar);
         }
         catch { }
         // A non-negative command result is counted as success; the camera then flashes on screen
@@ -949,12 +944,12 @@ sealed class Lejatszo : Form
 
         if (teljes)
         {
-            Point p2 = PointToClient(Cursor.Position);
+            Point kurzor = PointToClient(Cursor.Position);
             // In full screen the bar shows only when the cursor is within the bar height plus 20
             // px of the bottom edge, e.g. on a 1080 px screen with a 96 px bar, when Y is above
             // 964.
-            bool maga = p2.Y > ClientSize.Height - also.Height - 20 && p2.Y <= ClientSize.Height && p2.X >= 0 && p2.X <= ClientSize.Width;
-            if (also.Visible != maga) { also.Visible = maga; if (maga) also.BringToFront(); }
+            bool mutat = kurzor.Y > ClientSize.Height - also.Height - 20 && kurzor.Y <= ClientSize.Height && kurzor.X >= 0 && kurzor.X <= ClientSize.Width;
+            if (also.Visible != mutat) { also.Visible = mutat; if (mutat) also.BringToFront(); }
         }
     }
 
@@ -973,9 +968,9 @@ sealed class Lejatszo : Form
         mpv.Set("sub-delay", 0);
         ures.Visible = false;
 
-        string? fs = mpv.Get("sid");
+        string? sid = mpv.Get("sid");
         // An empty message clears the status label when the new file has no subtitle.
-        Jelez(fs != null && fs != "no" ? "💬 Van felirat (" + (mpv.Get("current-tracks/sub/lang") ?? fs) + ")" : "");
+        Jelez(sid != null && sid != "no" ? "💬 Van felirat (" + (mpv.Get("current-tracks/sub/lang") ?? sid) + ")" : "");
 
         HunSubInd(true);  // ha nincs magyar felirat, magától lefordítja a HunSub
     }
@@ -1039,15 +1034,13 @@ sealed class Lejatszo : Form
         if (auto && !b.F.HunSubAuto) { Jelez("💬 Van angol felirat – HU gomb: lefordítom magyarra"); return; }
         if (hunsubFut) { if (!auto) Jelez("A HunSub épp egy másik feliratot fordít…"); return; }
 
-        string kit = Path.GetExtension(ut).ToLowerInvariant();
-        bool mkv = kit == ".mkv" || kit == ".mka" || kit == ".webm" || kit == ".mk3d";
+        string kiterjesztes = Path.GetExtension(ut).ToLowerInvariant();
+        bool mkv = kiterjesztes == ".mkv" || kiterjesztes == ".mka" || kiterjesztes == ".webm" || kiterjesztes == ".mk3d";
         if (kulso == null && !mkv) { if (!auto) Jelez("Ebből a fájlból még nem tudom kinyerni a feliratot (MKV-ból igen)."); return; }
         if (kulso != null && !File.Exists(kulso)) { Jelez("Nem találom a feliratfájlt."); return; }
 
         hunsubFut = true;
         Jelez("🇭🇺 HunSub indul…", 600);
-        // Copies the chosen values into locals for the worker thread.
-        string f = forras; int sav = legJobbSav; string? kulsoF = kulso;
         Thread t = new Thread(() =>
         {
             string? hibaSzoveg = null; string? mentve = null;
@@ -1056,12 +1049,12 @@ sealed class Lejatszo : Form
                 // Progress reports are posted to the UI thread; posting failures, such as after
                 // closing, are ignored.
                 Action<string> jel = s => { try { BeginInvoke(new Action(() => Jelez(s, 600))); } catch { } };
-                List<Sor> sorok = kulsoF != null
-                    ? HunSub.Fajl(kulsoF)
-                    : Mkv.Feliratok(ut, sav, p => jel("🇭🇺 Felirat kinyerése… " + p + "%"));
+                List<Sor> sorok = kulso != null
+                    ? HunSub.Fajl(kulso)
+                    : Mkv.Feliratok(ut, legJobbSav, p => jel("🇭🇺 Felirat kinyerése… " + p + "%"));
                 if (sorok.Count == 0) throw new Exception("A feliratsáv üres.");
 
-                HunSub.Fordit(sorok, f, p => jel("🇭🇺 Fordítás magyarra… " + p + "%"));
+                HunSub.Fordit(sorok, forras, p => jel("🇭🇺 Fordítás magyarra… " + p + "%"));
 
                 // Prefers a "name.hu.srt" file next to the video. If that exists or cannot be
                 // written, the catch saves to the per-user cache path from Tarolo instead, and
@@ -1159,13 +1152,13 @@ sealed class Lejatszo : Form
         if (e.Index < 0) return;
         // The playing entry gets a ▶ and gold text, while the selection only changes the
         // background, so the two can differ.
-        bool folott = e.Index == aktualis;
+        bool aktiv = e.Index == aktualis;
         bool kivalasztva = (e.State & DrawItemState.Selected) != 0;
         using (SolidBrush ecset = new SolidBrush(kivalasztva ? Szin.Vonal : Szin.Panel))
             e.Graphics.FillRectangle(ecset, e.Bounds);
         Rectangle r = new Rectangle(e.Bounds.X + 10, e.Bounds.Y, e.Bounds.Width - 14, e.Bounds.Height);
-        TextRenderer.DrawText(e.Graphics, (folott ? "▶  " : "     ") + lista.Items[e.Index],
-            lista.Font, r, folott ? Szin.Arany : Szin.Ir, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
+        TextRenderer.DrawText(e.Graphics, (aktiv ? "▶  " : "     ") + lista.Items[e.Index],
+            lista.Font, r, aktiv ? Szin.Arany : Szin.Ir, TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis);
     }
 
     void Elvalaszto()
