@@ -64,20 +64,20 @@ namespace ValneBex
         internal static List<Sor> Fajl(string ut)
         {
             byte[] nyers = System.IO.File.ReadAllBytes(ut);
-            string szveg;
+            string szoveg;
             // Strict UTF-8 decoding throws on invalid bytes, and that exception is what switches
             // to code page 1250 instead of silently inserting replacement characters.
-            try { szveg = new UTF8Encoding(false, true).GetString(nyers); }
-            catch (DecoderFallbackException) { szveg = Encoding.GetEncoding(1250).GetString(nyers); }
+            try { szoveg = new UTF8Encoding(false, true).GetString(nyers); }
+            catch (DecoderFallbackException) { szoveg = Encoding.GetEncoding(1250).GetString(nyers); }
             // A decoded BOM is stripped and CRs are removed, so both formats split on bare
             // newlines.
-            szveg = szveg.TrimStart('\uFEFF').Replace("\r", "");
+            szoveg = szoveg.TrimStart('\uFEFF').Replace("\r", "");
 
             List<Sor> sorok = new List<Sor>();
             string ext = System.IO.Path.GetExtension(ut).ToLowerInvariant();
             if (ext == ".ass" || ext == ".ssa")
             {
-                foreach (string r in szveg.Split('\n'))
+                foreach (string r in szoveg.Split('\n'))
                 {
                     if (!r.StartsWith("Dialogue:", StringComparison.OrdinalIgnoreCase)) continue;
                     // The comma split only supplies start and end times (fields 1 and 2) and the
@@ -95,7 +95,7 @@ namespace ValneBex
                 // Blocks are separated by blank lines; the first line containing the arrow is
                 // taken as timing and everything after it as text, so index numbers before it are
                 // ignored.
-                foreach (string r in Regex.Split(szveg, @"\n\s*\n"))
+                foreach (string r in Regex.Split(szoveg, @"\n\s*\n"))
                 {
                     List<string> m = new List<string>(r.Split('\n'));
                     int nyil = m.FindIndex(x => x.Contains("-->"));

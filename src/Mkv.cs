@@ -54,16 +54,16 @@ namespace ValneBex
             while (hossz <= 8 && (b & (0x80 >> (hossz - 1))) == 0) hossz++;
             if (hossz > 8) throw new InvalidDataException("Hibás MKV.");
             long ertek = b & (0xFF >> hossz);
-            bool kimeno = ertek == (0xFF >> hossz);   // ismeretlen méret
+            bool ismeretlen = ertek == (0xFF >> hossz);   // ismeretlen méret
             for (int i = 1; i < hossz; i++)
             {
                 int k = s.ReadByte();
                 if (k < 0) throw new EndOfStreamException();
                 ertek = (ertek << 8) | (uint)k;
                 // Any further byte other than 0xFF clears the unknown-size flag.
-                if (k != 0xFF) kimeno = false;
+                if (k != 0xFF) ismeretlen = false;
             }
-            return kimeno ? -1 : ertek;
+            return ismeretlen ? -1 : ertek;
         }
 
         static byte[] Olvas(Stream s, long n)
@@ -140,12 +140,12 @@ namespace ValneBex
                         while (s.Position < elemVege)
                         {
                             uint t = Id(s); long n = Meret(s);
-                            long vegeEv = s.Position + n;
+                            long bejegyzesVege = s.Position + n;
                             // Only 0xAE children are read as track entries; anything else is
                             // jumped over.
-                            if (t != 0xAE) { s.Position = vegeEv; continue; }
+                            if (t != 0xAE) { s.Position = bejegyzesVege; continue; }
                             Sav sav = new Sav();
-                            while (s.Position < vegeEv)
+                            while (s.Position < bejegyzesVege)
                             {
                                 uint u = Id(s); long m = Meret(s);
                                 // Only these six IDs are decoded; 0x22B59C and 0x22B59D both reach
@@ -202,21 +202,21 @@ namespace ValneBex
                                 // In a group the 0xA1 block's position is only remembered, because
                                 // the 0x9B duration may follow it; the block is parsed after the
                                 // whole group is read.
-                                long bvege = -1, blen = 0; long utana = -1;
+                                long blokkHely = -1, blokkHossz = 0; long tartam = -1;
                                 while (s.Position < blokkVege)
                                 {
                                     uint t = Id(s); long n = Meret(s);
-                                    if (t == 0xA1) { bvege = s.Position; blen = n; s.Seek(n, SeekOrigin.Current); }
-                                    else if (t == 0x9B) utana = (long)Uint(Olvas(s, n));
+                                    if (t == 0xA1) { blokkHely = s.Position; blokkHossz = n; s.Seek(n, SeekOrigin.Current); }
+                                    else if (t == 0x9B) tartam = (long)Uint(Olvas(s, n));
                                     else s.Seek(n, SeekOrigin.Current);
                                 }
-                                if (bvege >= 0)
+                                if (blokkHely >= 0)
                                 {
                                     long most = s.Position;
                                     // Blokk reads from the remembered position, and the group's
                                     // end position is restored afterwards.
-                                    s.Position = bvege;
-                                    Blokk(s, blen, kivalasztott, klaszterIdo, utana, skala, ass, sorok);
+                                    s.Position = blokkHely;
+                                    Blokk(s, blokkHossz, kivalasztott, klaszterIdo, tartam, skala, ass, sorok);
                                     s.Position = most;
                                 }
                             }
