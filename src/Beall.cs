@@ -269,15 +269,12 @@ namespace ValneBex
             int x = 150;
             foreach (Tuple<string, string> s in new[] { Tuple.Create("Fehér", "#FFFFFF"), Tuple.Create("Sárga", "#FFE14D"), Tuple.Create("Világoskék", "#9FD4FF"), Tuple.Create("Zöld", "#8CF0A0") })
             {
-                // Per-iteration local captured by the click handler, so each button applies its
-                // own hex code.
-                Tuple<string, string> ss = s;
-                Button b = SzinGomb(ss.Item1, ColorTranslator.FromHtml(ss.Item2), x, y);
-                b.Click += delegate { f.Szin = ss.Item2; Frissit(); };
+                Button b = SzinGomb(s.Item1, ColorTranslator.FromHtml(s.Item2), x, y);
+                b.Click += delegate { f.Szin = s.Item2; Frissit(); };
                 x += 80;
             }
-            Button e2 = Gomb("Egyéb…", x, y, 70);
-            e2.Click += delegate
+            Button egyeb = Gomb("Egyéb…", x, y, 70);
+            egyeb.Click += delegate
             {
                 using (ColorDialog cd = new ColorDialog() { Color = ColorTranslator.FromHtml(f.Szin), FullOpen = true })
                     if (cd.ShowDialog(this) == DialogResult.OK) { f.Szin = "#" + cd.Color.R.ToString("X2") + cd.Color.G.ToString("X2") + cd.Color.B.ToString("X2"); Frissit(); }
@@ -378,7 +375,7 @@ namespace ValneBex
         }
         private void Ido(double d)
         {
-            double v = double.IsNaN(d) ? csuszt(double.NaN) : csuszt(d);
+            double v = csuszt(d);
             // One decimal in Hungarian culture with a comma separator and a plus sign for positive
             // values, so 0.3 shows as "+0,3 mp" and 0 as "0,0 mp".
             idoL.Text = (v > 0 ? "+" : "") + v.ToString("0.0", CultureInfo.GetCultureInfo("hu-HU")) + " mp";
